@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace EarthLuncher
+{
+    public partial class App : Application
+    {
+    }
+}
