@@ -248,7 +248,12 @@ namespace EarthLuncher
 
         private void DownloadCompletedCallBack(object sender, AsyncCompletedEventArgs e)
         {
-            
+            if (e.Error != null)
+            {
+                States = LuncherState.failed;
+                MessageBox.Show("更新失败，错误: " + e.Error);
+                return;
+            }
             string newestVersion = e.UserState.ToString();
             States = LuncherState.extract;
             if(CompareFileHash(gameZip,"http://updates.example/Downloads/Newest/Hash.txt"))
