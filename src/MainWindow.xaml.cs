@@ -259,6 +259,7 @@ namespace EarthLuncher
             if(CompareFileHash(gameZip,"http://updates.example/Downloads/Newest/Hash.txt"))
             {
                 ExtractZip(rootPath);
+                if (States == LuncherState.extractFailed) { return; }
             }
             else
             {
