@@ -60,7 +60,7 @@ namespace EarthLuncher
             
         }
 
-        internal bool IsDrfferentThan(EVersion ver)
+        internal bool IsDifferentThan(EVersion ver)
         {
             if(Major != ver.Major) { return true; }
             if(Minor != ver.Minor) { return true; }
@@ -162,7 +162,7 @@ namespace EarthLuncher
                     }
                     
                     EVersion newestVer = new EVersion(onlineVer);
-                    if (newestVer.IsDrfferentThan(currentVer))
+                    if (newestVer.IsDifferentThan(currentVer))
                     {
                         InstallGameFiles(newestVer);
                     }

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace EarthLuncher.Tests
 {
-    // CheckForUpdates installs only when IsDrfferentThan says the server's version differs
+    // CheckForUpdates installs only when IsDifferentThan says the server's version differs
     public class EVersionTests
     {
         [Fact]
@@ -20,7 +20,7 @@ namespace EarthLuncher.Tests
         [InlineData("1.2.3.5", true)]
         public void DiffersWhenAnyPartDiffers(string online, bool different)
         {
-            Assert.Equal(different, new EVersion(online).IsDrfferentThan(new EVersion("1.2.3.4")));
+            Assert.Equal(different, new EVersion(online).IsDifferentThan(new EVersion("1.2.3.4")));
         }
     }
 }
