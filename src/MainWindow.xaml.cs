@@ -275,7 +275,7 @@ namespace EarthLuncher
         {
             try
             {
-               DelectDir(Path.Combine(rootPath, "Earth"));
+               DeleteDir(Path.Combine(rootPath, "Earth"));
                 ZipFile.ExtractToDirectory(gameZip, rootPath);
                 File.Delete(gameZip);
                 States = LuncherState.ready;
@@ -287,7 +287,7 @@ namespace EarthLuncher
             }
         }
         //清除指定文件和文件夹下的所有文件
-        public static void DelectDir(string srcPath)
+        public static void DeleteDir(string srcPath)
         {
             if (!Directory.Exists(srcPath))
                 return;
