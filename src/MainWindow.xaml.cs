@@ -207,7 +207,7 @@ namespace EarthLuncher
                     _onlineVer = new EVersion(client.DownloadString("http://updates.example/Downloads/Newest/Version.txt"));
                 }
                 
-                client.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(DownloadCompletedCallBack);
+                client.DownloadFileCompleted += DownloadCompletedCallBack;
                 client.DownloadFileAsync(new Uri("http://updates.example/Downloads/Newest/Earth.zip"), gameZip, _onlineVer);
                 client.DownloadProgressChanged += Client_DownloadProgressChanged;
 
@@ -268,7 +268,7 @@ namespace EarthLuncher
                 return;
             }
             File.WriteAllText(versionFile, newestVersion);
-            VersionText.Content = "" + newestVersion;
+            VersionText.Content = newestVersion;
         }
 
         private void ExtractZip(string extractPath)
